@@ -16,6 +16,12 @@ namespace EvleTro
 
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "client")
+            {
+                client.ClientMain(args);
+                return;
+            }
+
             try
             {
                 listener.Bind(new IPEndPoint(localAddress, port));

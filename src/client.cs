@@ -8,7 +8,7 @@ namespace EvleTro
 {
     class client
     {
-        static void ClientMain(string[] args)
+        internal static void ClientMain(string[] args)
         {
             try
             {
