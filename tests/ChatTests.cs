@@ -132,6 +132,7 @@ namespace EvleTro.Tests
             using (var client = new Run("client"))
             {
                 Assert.True(client.Process.WaitForExit(10000));
+                client.Process.WaitForExit();
                 Assert.StartsWith("Error: ", client.Output);
             }
         }
