@@ -54,10 +54,23 @@ namespace EvleTro
         {
             while (true)
             {
-                Socket clientSocket = listener.Accept();
+                Socket clientSocket;
+                try
+                {
+                    clientSocket = listener.Accept();
+                }
+                catch (SocketException)
+                {
+                    break;
+                }
+                catch (ObjectDisposedException)
+                {
+                    break;
+                }
                 clientSockets.Add(clientSocket);
                 Console.WriteLine("Client connected.");
                 Thread clientThread = new Thread(() => HandleClient(clientSocket));
+                clientThread.IsBackground = true;
                 clientThread.Start();
             }
         }

@@ -136,5 +136,20 @@ namespace EvleTro.Tests
                 Assert.StartsWith("Error: ", client.Output);
             }
         }
+
+        [Fact]
+        public void ExitStopsServerWithClientConnected()
+        {
+            using (var server = StartServer())
+            using (var client = new TcpClient("127.0.0.1", 11000))
+            {
+                server.WaitFor("Client connected.");
+                server.Type("exit");
+                Assert.True(server.Process.WaitForExit(5000), server.Output);
+                server.Process.WaitForExit();
+                Assert.Equal(0, server.Process.ExitCode);
+                Assert.DoesNotContain("Unhandled exception", server.Output);
+            }
+        }
     }
 }
