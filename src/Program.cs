@@ -67,7 +67,8 @@ namespace EvleTro
                 {
                     break;
                 }
-                clientSockets.Add(clientSocket);
+                lock (clientSockets)
+                    clientSockets.Add(clientSocket);
                 Console.WriteLine("Client connected.");
                 Thread clientThread = new Thread(() => HandleClient(clientSocket));
                 clientThread.IsBackground = true;
@@ -88,7 +89,8 @@ namespace EvleTro
                 catch (SocketException)
                 {
                     Console.WriteLine("Client disconnected.");
-                    clientSockets.Remove(client);
+                    lock (clientSockets)
+                        clientSockets.Remove(client);
                     client.Close();
                     break;
                 }
@@ -96,20 +98,24 @@ namespace EvleTro
                 if (bytesRead == 0)
                 {
                     Console.WriteLine("Client disconnected.");
-                    clientSockets.Remove(client);
+                    lock (clientSockets)
+                        clientSockets.Remove(client);
                     client.Close();
                     break;
                 }
 
-                string message = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                 Console.WriteLine("Received from client: " + message);
             }
         }
 
         static void BroadcastMessage(string message)
         {
-            byte[] buffer = Encoding.ASCII.GetBytes(message);
-            foreach (Socket clientSocket in clientSockets.ToArray())
+            byte[] buffer = Encoding.UTF8.GetBytes(message);
+            Socket[] sockets;
+            lock (clientSockets)
+                sockets = clientSockets.ToArray();
+            foreach (Socket clientSocket in sockets)
             {
                 try
                 {
@@ -117,7 +123,8 @@ namespace EvleTro
                 }
                 catch (SocketException)
                 {
-                    clientSockets.Remove(clientSocket);
+                    lock (clientSockets)
+                        clientSockets.Remove(clientSocket);
                     clientSocket.Close();
                 }
             }

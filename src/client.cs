@@ -24,7 +24,7 @@ namespace EvleTro
                 while (true)
                 {
                     string message = Console.ReadLine();
-                    byte[] data = Encoding.ASCII.GetBytes(message);
+                    byte[] data = Encoding.UTF8.GetBytes(message);
                     client.Send(data);
                 }
             }
@@ -39,10 +39,19 @@ namespace EvleTro
             while (true)
             {
                 byte[] buffer = new byte[1024];
-                int bytesRead = client.Receive(buffer);
+                int bytesRead;
+                try
+                {
+                    bytesRead = client.Receive(buffer);
+                }
+                catch (SocketException ex)
+                {
+                    Console.WriteLine("Error: " + ex.Message);
+                    break;
+                }
                 if (bytesRead == 0)
                     break;
-                string message = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                 Console.WriteLine("Message from server: " + message);
             }
         }
