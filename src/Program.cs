@@ -94,6 +94,11 @@ namespace EvleTro
                     client.Close();
                     break;
                 }
+                catch (ObjectDisposedException)
+                {
+                    Console.WriteLine("Client disconnected.");
+                    break;
+                }
 
                 if (bytesRead == 0)
                 {
@@ -126,6 +131,10 @@ namespace EvleTro
                     lock (clientSockets)
                         clientSockets.Remove(clientSocket);
                     clientSocket.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The client left after the copy was taken; its own thread has closed and removed it.
                 }
             }
         }
