@@ -111,6 +111,28 @@ namespace EvleTro.Tests
         }
 
         [Fact]
+        public void ServerKeepsRunningWhileClientsComeAndGoDuringBroadcasts()
+        {
+            using (var server = StartServer())
+            {
+                DateTime until = DateTime.Now.AddSeconds(5);
+                ThreadStart comeAndGo = () =>
+                {
+                    while (DateTime.Now < until)
+                        try { new TcpClient("127.0.0.1", 11000).Close(); } catch (SocketException) { }
+                };
+                var comings = new[] { new Thread(comeAndGo), new Thread(comeAndGo), new Thread(comeAndGo), new Thread(comeAndGo) };
+                foreach (Thread coming in comings)
+                    coming.Start();
+                while (DateTime.Now < until && !server.Process.HasExited)
+                    server.Type("hello all");
+                foreach (Thread coming in comings)
+                    coming.Join();
+                Assert.False(server.Process.HasExited, server.Output.Substring(Math.Max(0, server.Output.Length - 1000)));
+            }
+        }
+
+        [Fact]
         public void ClientChatsWithServer()
         {
             using (var server = StartServer())
